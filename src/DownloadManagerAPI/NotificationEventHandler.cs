@@ -1,0 +1,5 @@
+namespace Calnevel.Downloader.Business.DownloadManagerAPI
+{
+    // Delegates & events
+    public delegate void NotificationEventHandler(NotificationEventData data);
+}
