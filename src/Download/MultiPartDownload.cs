@@ -97,7 +97,17 @@ namespace Calnevel.Downloader.Business.Download
             /// <summary>
             /// A bag allows repeated values. Only UpdateDoneFiles checks Contains before adding.
             /// </summary>
-            private readonly ConcurrentBag<int> _filesMovedToDone = new ConcurrentBag<int>();
+            [NonSerialized]
+            private ConcurrentBag<int> _filesMovedToDone = new ConcurrentBag<int>();
+
+            /// <summary>
+            /// The bag is not serialized (Mono can't); UpdateDoneFiles refills it from the .done files.
+            /// </summary>
+            [System.Runtime.Serialization.OnDeserialized]
+            private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
+            {
+                _filesMovedToDone = new ConcurrentBag<int>();
+            }
 
             /// <summary>
             /// A null list becomes an empty one, which makes DetermineFileRangeSizes treat the

@@ -17,6 +17,14 @@ namespace Calnevel.Downloader.Business.Utils
 
     public class DownloadChecker:IDownloadChecker
     {
+        // Mono's HttpWebRequest/HttpWebResponse are ISerializable, which Json.NET can't dump, and
+        // some of their getters throw NotImplementedException, which is skipped.
+        private static readonly JsonSerializerSettings LogJsonSettings = new JsonSerializerSettings
+        {
+            ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { IgnoreSerializableInterface = true },
+            Error = (sender, args) => args.ErrorContext.Handled = true
+        };
+
         public DownloadCheckResult CheckDownload(WebResponse response)
         {
             var result = new DownloadCheckResult();
@@ -43,7 +51,7 @@ namespace Calnevel.Downloader.Business.Utils
 
                 LogWrapper.Logger.Debug($"Checking response for {request.RequestUri}");
                 LogWrapper.Logger.Debug($"Request Headers: {request.Headers}");
-                RuntimeTrackingSingleton.Instance.LastDownloadCheckRequest = JsonConvert.SerializeObject(request,Formatting.Indented) + "\r\nREQUEST HEADERS w/Values: " +request.Headers;
+                RuntimeTrackingSingleton.Instance.LastDownloadCheckRequest = JsonConvert.SerializeObject(request,Formatting.Indented, LogJsonSettings) + "\r\nREQUEST HEADERS w/Values: " +request.Headers;
                 using (var response = request.GetResponse())
                 {
                     LogWrapper.Logger.Debug($"RESPONSE HEADERS: {response.Headers}");
@@ -51,7 +59,7 @@ namespace Calnevel.Downloader.Business.Utils
                     // InvalidCastException, which the general catch below returns inside the
                     // result.
                     var httpResponse = ((HttpWebResponse) response);
-                    RuntimeTrackingSingleton.Instance.LastDownloadCheckResponse = JsonConvert.SerializeObject(httpResponse, Formatting.Indented) + "\r\nRESPONSE HEADERS w/Values: " + response.Headers;
+                    RuntimeTrackingSingleton.Instance.LastDownloadCheckResponse = JsonConvert.SerializeObject(httpResponse, Formatting.Indented, LogJsonSettings) + "\r\nRESPONSE HEADERS w/Values: " + response.Headers;
                     return CheckDownload(response);
                 }
             }

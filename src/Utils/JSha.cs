@@ -52,7 +52,7 @@ namespace Calnevel.Downloader.Business.Utils
         public void FinalizeHash()
         {
            LogWrapper.Logger.Debug("Calling HashFinal");
-            HashFinal();
+            HashValue = HashFinal();
         }
 
         public static JSha InitFromSerializedBytes(byte[] b)
