@@ -116,7 +116,8 @@ namespace Calnevel.Downloader.Business.DownloadManagerAPI
                 if (!_started) continue;
 
                 _download.CleanOutDeadChunks();
-                if (_download.GetActiveChunks() < MaxChunksInParallel)
+                // A server without ranges keeps the single chunk that MultiPartDownload falls back to.
+                if (_download.RemoteHostSupportsResume() && _download.GetActiveChunks() < MaxChunksInParallel)
                 {
                     _download.AddChunk();
                 }

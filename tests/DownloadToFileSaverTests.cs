@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Calnevel.Downloader.Business.Observer;
+using Xunit;
+
+namespace Calnevel.Downloader.Business.Tests
+{
+    public class DownloadToFileSaverTests : IDisposable
+    {
+        private readonly TestServer _server = new TestServer();
+        private readonly string _directory = DownloadHelperTests.NewDirectory();
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Directory.Delete(_directory, true);
+        }
+
+        [Fact]
+        public void WritesEachRangeToItsDonePartAndFindsWhereExistingPartsEnd()
+        {
+            byte[] data = TestServer.MakeBytes(300000);
+            string target = Path.Combine(_directory, "parts.bin");
+            RuntimeTrackingSingleton.Instance.FullDownloadFileName = target;
+            var download = MultiPartDownloadTests.NewMultiPartDownload(_server.Add("/parts.bin", data), target);
+            var completed = new ManualResetEventSlim();
+            download.DownloadCompleted += args => completed.Set();
+            var saver = new DownloadToFileSaver(target);
+            saver.Attach(download);
+
+            download.Start();
+
+            Assert.True(completed.Wait(30000));
+            var ranges = download.GetPartialFilesRanges();
+            byte[] joined = ranges.Select((range, i) => File.ReadAllBytes(target + "." + i + ".done")).SelectMany(part => part).ToArray();
+            Assert.Equal(ranges.Select(range => range.Length), ranges.Select((range, i) => new FileInfo(target + "." + i + ".done").Length));
+            Assert.Equal(data, joined);
+
+            File.WriteAllBytes(target + ".3", new byte[100]);
+            long partOffset = 0, resumeAt = 0;
+            string partFile = null;
+            saver.GetModifiedRangeAndFileNameIfNeeded(ranges[3].Start + 500, ref partOffset, ref resumeAt, ref partFile);
+            Assert.Equal(500, partOffset);
+            Assert.Equal(100, resumeAt);
+            Assert.Equal(target + ".3", partFile);
+            saver.GetModifiedRangeAndFileNameIfNeeded(ranges[4].Start, ref partOffset, ref resumeAt, ref partFile);
+            Assert.Equal(0, resumeAt);
+
+            Assert.Throws<ArgumentException>(() => new DownloadToFileSaver(""));
+        }
+    }
+}
