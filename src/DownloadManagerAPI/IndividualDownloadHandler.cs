@@ -33,6 +33,7 @@ namespace Calnevel.Downloader.Business.DownloadManagerAPI
 
         private readonly CancellationToken _cancellationToken;
         private readonly ManualResetEvent _finished = new ManualResetEvent(false);
+        private readonly object _watchLock = new object();
         private string _filePath;
         private FileInfo _trackerFile;
         private MultiPartDownload _download;
@@ -102,28 +103,32 @@ namespace Calnevel.Downloader.Business.DownloadManagerAPI
         {
             while (!_finished.WaitOne(WatchInterval))
             {
-                if (_stopRequested || _cancellationToken.IsCancellationRequested)
+                // StopDownload takes the same lock, so no chunk is added or tracker saved after a stop.
+                lock (_watchLock)
                 {
-                    StopDownload();
-                    return DownloadResult.CANCELED;
-                }
-                if (DateTime.UtcNow - _lastProgress > StallTimeout)
-                {
-                    LogWrapper.Logger.Warn("No data received for {0}, stopping {1}", StallTimeout, _filePath);
-                    _download.Stop();
-                    return DownloadResult.TIMED_OUT_OR_FAIL;
-                }
-                if (!_started) continue;
+                    if (_stopRequested || _cancellationToken.IsCancellationRequested)
+                    {
+                        StopDownload();
+                        return DownloadResult.CANCELED;
+                    }
+                    if (DateTime.UtcNow - _lastProgress > StallTimeout)
+                    {
+                        LogWrapper.Logger.Warn("No data received for {0}, stopping {1}", StallTimeout, _filePath);
+                        _download.Stop();
+                        return DownloadResult.TIMED_OUT_OR_FAIL;
+                    }
+                    if (!_started) continue;
 
-                _download.CleanOutDeadChunks();
-                // A server without ranges keeps the single chunk that MultiPartDownload falls back to.
-                if (_download.RemoteHostSupportsResume() && _download.GetActiveChunks() < MaxChunksInParallel)
-                {
-                    _download.AddChunk();
-                }
-                if (!RuntimeTrackingSingleton.Instance.GetPersistLockStatus())
-                {
-                    _download.PersistResumeStatusToTrackerFile();
+                    _download.CleanOutDeadChunks();
+                    // A server without ranges keeps the single chunk that MultiPartDownload falls back to.
+                    if (_download.RemoteHostSupportsResume() && _download.GetActiveChunks() < MaxChunksInParallel)
+                    {
+                        _download.AddChunk();
+                    }
+                    if (!RuntimeTrackingSingleton.Instance.GetPersistLockStatus())
+                    {
+                        _download.PersistResumeStatusToTrackerFile();
+                    }
                 }
             }
             return _stopRequested ? DownloadResult.CANCELED : (DownloadResult?)null;
@@ -217,8 +222,11 @@ namespace Calnevel.Downloader.Business.DownloadManagerAPI
 
         public void StopDownload()
         {
-            _stopRequested = true;
-            _download?.Stop();
+            lock (_watchLock)
+            {
+                _stopRequested = true;
+                _download?.Stop();
+            }
             _finished.Set();
         }
 
