@@ -42,18 +42,17 @@ namespace Calnevel.Downloader.Business.Tests
         }
 
         [Fact]
-        public void NewChildContinuesWhereTheCancelledOneStopped()
+        public void NewChildContinuesFromTheFirstBlockNotTakenAfterTheCancelledOne()
         {
             byte[] data = TestServer.MakeBytes(200000);
             var download = NewResumingDownload(_server.Add("/cut.bin", data), 50000, 100000);
-            long firstChildBytes = 0;
+            long firstBlock = 0;
+            // A listener that fails on the second block (as DownloadToFileSaver rethrows a failed
+            // write) cancels the child; that block was not taken, so the next child asks for it again.
             download.DataReceived += args =>
             {
-                if (firstChildBytes == 0)
-                {
-                    firstChildBytes = args.Count;
-                    download.GetSimpleDownload().Cancel();
-                }
+                if (firstBlock == 0) firstBlock = args.Count;
+                else if (args.Offset == 50000 + firstBlock && _server.BoundedRanges.Count == 1) throw new IOException("write failed");
             };
 
             byte[] received = Run(download, data.Length, out DownloadState state);
@@ -61,7 +60,7 @@ namespace Calnevel.Downloader.Business.Tests
             Assert.Equal(DownloadState.Completed, state);
             Assert.Equal(100000, download.SumOfBytesRead);
             Assert.Equal(new ArraySegment<byte>(data, 50000, 100000), new ArraySegment<byte>(received, 50000, 100000));
-            Assert.Equal(new[] { 50000L, 50000 + firstChildBytes }, Array.ConvertAll(_server.BoundedRanges.ToArray(), range => range.Item1));
+            Assert.Equal(new[] { 50000L, 50000 + firstBlock }, Array.ConvertAll(_server.BoundedRanges.ToArray(), range => range.Item1));
         }
 
         [Fact]

@@ -88,8 +88,11 @@ namespace Calnevel.Downloader.Business.Download
 
         private void ChildDataReceived(DownloadDataReceivedEventArgs args)
         {
-            SumOfBytesRead += args.Count;
+            // Counted only once the listeners have taken the block, as SimpleDownload counts its own:
+            // GetCurrentRange never runs ahead of the parent's record of what is left, and a block
+            // whose write threw is asked for again by the next child.
             OnDataReceived(new DownloadDataReceivedEventArgs(this, args.Data, args.Offset, args.Count));
+            SumOfBytesRead += args.Count;
         }
 
         private void ChildCompleted(DownloadEventArgs args)
