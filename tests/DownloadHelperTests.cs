@@ -8,24 +8,8 @@ using Xunit;
 
 namespace Calnevel.Downloader.Business.Tests
 {
-    public class DownloadHelperTests : IDisposable
+    public class DownloadHelperTests : DownloadFolderTest
     {
-        /// <summary>Downloads go under the three-character mount point that the README sets up.</summary>
-        public static string NewDirectory()
-        {
-            string directory = Path.Combine("/DL", "tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
-            return directory;
-        }
-
-        private readonly TestServer _server = new TestServer();
-        private readonly string _directory = NewDirectory();
-
-        public void Dispose()
-        {
-            _server.Dispose();
-            Directory.Delete(_directory, true);
-        }
 
         private NotificationEventData Download(string url, string filePath, Guid guid)
         {

@@ -7,16 +7,8 @@ using Xunit;
 
 namespace Calnevel.Downloader.Business.Tests
 {
-    public class DownloadToFileSaverTests : IDisposable
+    public class DownloadToFileSaverTests : DownloadFolderTest
     {
-        private readonly TestServer _server = new TestServer();
-        private readonly string _directory = DownloadHelperTests.NewDirectory();
-
-        public void Dispose()
-        {
-            _server.Dispose();
-            Directory.Delete(_directory, true);
-        }
 
         [Fact]
         public void WritesEachRangeToItsDonePartAndFindsWhereExistingPartsEnd()

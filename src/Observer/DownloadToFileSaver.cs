@@ -94,7 +94,7 @@ namespace Calnevel.Downloader.Business.Observer
                             LogWrapper.Logger.Debug("Was looking for " + partFileInfo.FullName + " to write data at offset " +
                                                     minExistingFileSizeBelowWhichThrowErrorWhenOpening +
                                                     " but it either was not present (exists is " + partFileInfo.Exists +
-                                                    " or its size of " + partFileInfo.Length +
+                                                    " or its size of " + (partFileInfo.Exists ? partFileInfo.Length : 0) +
                                                     " was not at least " + minExistingFileSizeBelowWhichThrowErrorWhenOpening +
                                                     " This COULD mean that a resume was attempted, but partial file that SHOULD have been in place was not present, perhaps deleted manually, or it's too small");
 
@@ -140,6 +140,13 @@ namespace Calnevel.Downloader.Business.Observer
             // parallel while writes to the same part are serialized around Position and Write.
             lock (thisFileStream)
             {
+                // A stop can close the stream after it was looked up; the block, already counted
+                // as done by MultiPartDownload, is then written through a newly opened stream.
+                if (!thisFileStream.CanWrite)
+                {
+                    WriteToPartFile(data, offset, count, fileNum, fileLength, debugMessage);
+                    return;
+                }
                 try
                 {
                     thisFileStream.Position = offset;
@@ -303,8 +310,12 @@ namespace Calnevel.Downloader.Business.Observer
                 var watch = new Stopwatch();
 
                 watch.Start();
-                fileStream.Close();
-                fileStream.Dispose();
+                // Waits for a write to this part in progress, as WriteToPartFile holds the same lock.
+                lock (fileStream)
+                {
+                    fileStream.Close();
+                    fileStream.Dispose();
+                }
                 watch.Stop();
                 LogWrapper.Logger.Debug(String.Format("DownloadToFileSaver: CloseFile index: {0} time: {1}", index, watch.ElapsedMilliseconds));
 
