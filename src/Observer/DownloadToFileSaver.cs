@@ -141,10 +141,12 @@ namespace Calnevel.Downloader.Business.Observer
             lock (thisFileStream)
             {
                 // A stop can close the stream after it was looked up; the block, already counted
-                // as done by MultiPartDownload, is then written through a newly opened stream.
+                // as done by MultiPartDownload, is then written through a newly opened stream that
+                // is closed again as the stop would have.
                 if (!thisFileStream.CanWrite)
                 {
                     WriteToPartFile(data, offset, count, fileNum, fileLength, debugMessage);
+                    CloseFile(fileNum);
                     return;
                 }
                 try
