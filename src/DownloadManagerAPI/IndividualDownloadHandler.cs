@@ -106,7 +106,9 @@ namespace Calnevel.Downloader.Business.DownloadManagerAPI
                 // StopDownload takes the same lock, so no chunk is added or tracker saved after a stop.
                 lock (_watchLock)
                 {
-                    if (_stopRequested || _cancellationToken.IsCancellationRequested)
+                    // A StopDownload from another thread has already stopped the download.
+                    if (_stopRequested) return DownloadResult.CANCELED;
+                    if (_cancellationToken.IsCancellationRequested)
                     {
                         StopDownload();
                         return DownloadResult.CANCELED;
