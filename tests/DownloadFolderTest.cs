@@ -3,12 +3,11 @@ using System.IO;
 
 namespace Calnevel.Downloader.Business.Tests
 {
-    /// <summary>A test with its own server and a download folder under the three-character mount
-    /// point that the README sets up.</summary>
+    /// <summary>A test with its own server and its own download folder.</summary>
     public abstract class DownloadFolderTest : IDisposable
     {
         protected readonly TestServer _server = new TestServer();
-        protected readonly string _directory = Path.Combine("/DL", "tests", Guid.NewGuid().ToString("N"));
+        protected readonly string _directory = Path.Combine(Path.GetTempPath(), "dl-tests", Guid.NewGuid().ToString("N"));
 
         protected DownloadFolderTest()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -55,13 +56,33 @@ namespace Calnevel.Downloader.Business.Tests
         }
 
         /// <summary>Builds a MultiPartDownload the way IndividualDownloadHandler joins it.</summary>
-        public static MultiPartDownload NewMultiPartDownload(string url, string target, int parts = 4)
+        public static MultiPartDownload NewMultiPartDownload(string url, string target, int parts = 4, List<DownloadRange> toDoRanges = null)
         {
             var requestBuilder = new SimpleWebRequestBuilder();
             var checker = new DownloadChecker();
             var builder = new ResumingDownloadBuilder(requestBuilder, checker, new SimpleDownloadBuilder(requestBuilder, checker));
             return new MultiPartDownload(new Uri(url), 65536, parts, builder, requestBuilder, checker,
-                new FileInfo(target + ".tracker"), Path.GetDirectoryName(target), target);
+                new FileInfo(target + ".tracker"), Path.GetDirectoryName(target), target, toDoRanges);
+        }
+
+        [Fact]
+        public void GivenRangesWithoutTrackerAreFetchedAndCompleteOnceThoughAListenerThrows()
+        {
+            byte[] data = TestServer.MakeBytes(300000);
+            var download = NewMultiPartDownload(_server.Add("/given.bin", data), Path.Combine(_directory, "given.bin"), 4, new List<DownloadRange> { new DownloadRange(100000, 50000) });
+            var received = new byte[data.Length];
+            int completions = 0;
+            download.DataReceived += args => Array.Copy(args.Data, 0, received, args.Offset, args.Count);
+            download.DownloadCompleted += args => Interlocked.Increment(ref completions);
+            download.DownloadCompleted += args => throw new InvalidOperationException("listener fault");
+
+            download.Start();
+
+            Assert.True(SpinWait.SpinUntil(() => completions > 0, 30000));
+            Thread.Sleep(500);
+            Assert.Equal(1, completions);
+            Assert.Equal(new ArraySegment<byte>(data, 100000, 50000), new ArraySegment<byte>(received, 100000, 50000));
+            Assert.All(_server.BoundedRanges, asked => Assert.InRange(asked.Item1, 100000, 149999));
         }
 
         [Fact]

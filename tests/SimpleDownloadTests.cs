@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Threading;
 using Calnevel.Downloader.Business.Contract;
 using Calnevel.Downloader.Business.Contract.Enums;
@@ -59,10 +60,14 @@ namespace Calnevel.Downloader.Business.Tests
         {
             Thread.Sleep(1100);
             _server.FailFirst["/data.bin"] = 1;
+            var download = NewSimpleDownload(_url, 0, 5000);
+            Exception cancelledWith = null;
+            download.DownloadCancelled += args => cancelledWith = args.Exception;
 
-            ResumingDownloadTests.Run(NewSimpleDownload(_url, 0, 5000), _data.Length, out DownloadState state);
+            ResumingDownloadTests.Run(download, _data.Length, out DownloadState state);
 
             Assert.Equal(DownloadState.Cancelled, state);
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, ((HttpWebResponse)Assert.IsType<WebException>(cancelledWith).Response).StatusCode);
             Assert.True(RuntimeTrackingSingleton.Instance.MoreThanMaxConnectionErrorsInXSeconds(0, 1));
         }
 
@@ -79,6 +84,13 @@ namespace Calnevel.Downloader.Business.Tests
             Assert.Equal(new Dictionary<AkamaiCacheResponse, long> { [AkamaiCacheResponse.TCP_HIT] = 2, [AkamaiCacheResponse.TCP_MISS] = 1 }, counts);
             Assert.Equal(200.0 / 3, AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodePercentagesStrings(key)["TCP_HIT"], 6);
             Assert.Empty(AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodes("no such key"));
+
+            // Codes counted from many threads at once are all kept.
+            System.Threading.Tasks.Parallel.For(0, 8, thread =>
+            {
+                for (int i = 0; i < 500; i++) AkamaiPragmaTelemetrySingleton.Instance.AddObservedAkamaiCode(AkamaiCacheResponse.TCP_MISS, key);
+            });
+            Assert.Equal(4001, AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodes(key)[AkamaiCacheResponse.TCP_MISS]);
         }
     }
 }

@@ -498,9 +498,10 @@ namespace Calnevel.Downloader.Business.Download
                 InitialDownloadCheckResult = downloadCheck;
             }
 
-            var availableBytes = GetTotalFreeSpace(DownloadPath.ToUpper().Substring(0, 3));
+            // A path matching no ready drive, such as a network share, gets -1 and is not refused.
+            var availableBytes = GetTotalFreeSpace(Path.GetPathRoot(Path.GetFullPath(DownloadPath)).ToUpper());
 
-            if (availableBytes < ExpectedFileSizeBytes)
+            if (availableBytes >= 0 && availableBytes < ExpectedFileSizeBytes)
             {
                 throw new IOException("Insufficient available space on disk");
             }
@@ -541,6 +542,9 @@ namespace Calnevel.Downloader.Business.Download
                 }
                 else
                 {
+                    // Ranges passed in without a tracker file leave the static ranges to be split here.
+                    if (RsColl.PartialFilesRanges[0] == null)
+                        SplitToDoRangesForNumberOfParts(MaxChunks, DetermineInitialToDoRange(downloadCheck.Size), debugId).CopyTo(RsColl.PartialFilesRanges);
                     toDoRangesState = "retrieved";
                 }
 
@@ -621,7 +625,7 @@ namespace Calnevel.Downloader.Business.Download
             if (_lastStartedDownloadOfNextRange != null)
             {
                 TimeSpan tsLastDownloadStarted = DateTimeOffset.UtcNow.Subtract((DateTimeOffset) _lastStartedDownloadOfNextRange);
-                cancelForMiliseconds = tsLastDownloadStarted.Seconds < 2;
+                cancelForMiliseconds = tsLastDownloadStarted.TotalSeconds < 2;
             }
             
             bool tooMuchBadnessRecently = false;
@@ -737,7 +741,7 @@ namespace Calnevel.Downloader.Business.Download
                         if (activeDl.State != DownloadState.Cancelled)
                         {
 
-                            alreadyTakenStartOffsets.Add(new DownloadRange(activeDl.Offset, (activeDl.Offset + activeDl.GetMaxReadBytes().Value)));
+                            alreadyTakenStartOffsets.Add(new DownloadRange(activeDl.Offset, activeDl.GetMaxReadBytes().Value));
                             LogWrapper.Logger.Debug("{1}  Should be avoiding {0} from {2}", activeDl.Offset, debugRangeFinderId, activeDl.GetDebugId());
                         }
                     }
@@ -805,7 +809,8 @@ namespace Calnevel.Downloader.Business.Download
                 }
                 catch (Exception)
                 {
-                    retryOnErr = true;
+                    // A completion listener's exception, after Complete is set, is not retried.
+                    retryOnErr = state != DownloadState.Complete;
                 }
             }
         }

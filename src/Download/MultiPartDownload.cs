@@ -664,12 +664,12 @@ namespace Calnevel.Downloader.Business.Download
             if (InitialDownloadCheckResult == null)
                 InitialDownloadCheckResult = downloadCheck;
 
-            // The drive name is the first three characters of the uppercased path, so
-            // "c:\downloads" gives "C:\", the form DriveInfo.Name uses. A shorter path makes
-            // Substring throw. A path matching no ready drive gets -1, which is below any positive
-            // size and so throws.
-            var diskSpaceAvailbable = GetTotalFreeSpace(DownloadPath.ToUpper().Substring(0, 3));
-            if (diskSpaceAvailbable < ExpectedFileSizeBytes)
+            // The drive name is the uppercased root of the full path, so "c:\downloads" gives
+            // "C:\", the form DriveInfo.Name uses, and a relative path is taken from the current
+            // directory. A path matching no ready drive, such as a network share, gets -1: its free
+            // space is unknown, so it is not refused.
+            var diskSpaceAvailbable = GetTotalFreeSpace(Path.GetPathRoot(Path.GetFullPath(DownloadPath)).ToUpper());
+            if (diskSpaceAvailbable >= 0 && diskSpaceAvailbable < ExpectedFileSizeBytes)
             {
                 throw new IOException("Insufficient available space on disk");
             }
@@ -723,6 +723,9 @@ namespace Calnevel.Downloader.Business.Download
                 }
                 else
                 {
+                    // Ranges passed in without a tracker file leave the static ranges to be split here.
+                    if (RsColl.PartialFilesRanges[0] == null)
+                        MultiPartDownload.SplitToDoRangesForNumberOfParts(MaxChunks, DetermineInitialToDoRange(downloadCheck.Size), this.debugId).CopyTo(RsColl.PartialFilesRanges);
                     retrieveOrSet = "retrieved";
                 }
 
@@ -996,7 +999,7 @@ namespace Calnevel.Downloader.Business.Download
                     {
                         if (rdAlreadyTaken.State != DownloadState.Cancelled)
                         {
-                            var ditionary = new DownloadRange(rdAlreadyTaken.Offset, rdAlreadyTaken.Offset + (long)rdAlreadyTaken.GetMaxReadBytes());
+                            var ditionary = new DownloadRange(rdAlreadyTaken.Offset, (long)rdAlreadyTaken.GetMaxReadBytes());
                             alreadyTakenStartOffsets.Add(ditionary);
                             
                             LogWrapper.Logger.Debug("{1}  Should be avoiding {0} from {2}", rdAlreadyTaken.Offset, debugRangeFinderId, rdAlreadyTaken.GetDebugId());
@@ -1061,7 +1064,8 @@ namespace Calnevel.Downloader.Business.Download
             LogWrapper.Logger.Debug("Exited NextRange Lock Area {0}", debugRangeFinderId);
 
             // No children and no ranges means every byte arrived, so state becomes Done and the
-            // completion event is raised. The check repeats until it runs without an exception.
+            // completion event is raised. The check repeats until it runs without an exception,
+            // except one that a completion listener throws after Done is set.
             bool continueChecking = true;
 
             while (continueChecking)
@@ -1087,7 +1091,7 @@ namespace Calnevel.Downloader.Business.Download
                 }
                 catch (Exception)
                 {
-                    continueChecking = true;
+                    continueChecking = state != DownloadState.Done;
                 }                
             } 
         }

@@ -230,7 +230,7 @@ namespace Calnevel.Downloader.Business.Download
                                         // bytes reach listeners. For example, with 900 already
                                         // read, a 500-byte read and MaxReadBytes 1000, only 100
                                         // bytes are passed on.
-                                        if (_sumOfBytesRead + bytesRead > MaxReadBytes)
+                                        if (MaxReadBytes > 0 && _sumOfBytesRead + bytesRead > MaxReadBytes)
                                         {
                                             var diff = (int)(MaxReadBytes - _sumOfBytesRead);
                                             LogWrapper.Logger.Debug("Looks like this SD read a little far... writing {0} bytes instead of {1}", diff, bytesRead);
@@ -249,10 +249,8 @@ namespace Calnevel.Downloader.Business.Download
                                         // overshoot MaxReadBytes; the loop exits right after.
                                         _currentOffset += bytesRead;
                                         _sumOfBytesRead += bytesRead;
-                                        // With MaxReadBytes of zero or less this is true after the
-                                        // first non-empty read, so an open-ended request stops
-                                        // after one buffer.
-                                        if (_sumOfBytesRead >= MaxReadBytes)
+                                        // MaxReadBytes of zero or less reads on to the end of the stream.
+                                        if (MaxReadBytes > 0 && _sumOfBytesRead >= MaxReadBytes)
                                         {
                                             reachedMaxReadBytes = true;
                                             break;
@@ -288,7 +286,7 @@ namespace Calnevel.Downloader.Business.Download
                 Kill();
                 RuntimeTrackingSingleton.Instance.SetEvent(RuntimeTrackingSingleton.DebugEvent.SimpleDownloadError);
                 RuntimeTrackingSingleton.Instance.RegisterConnectionError();
-                Cancel();
+                Cancel(ex);
             }
         }
 

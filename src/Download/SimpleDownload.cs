@@ -305,9 +305,8 @@ namespace Calnevel.Downloader.Business.Download
                 Kill();
                 RuntimeTrackingSingleton.Instance.SetEvent(RuntimeTrackingSingleton.DebugEvent.SimpleDownloadError);
                 RuntimeTrackingSingleton.Instance.RegisterConnectionError();
-                // Passing null makes Cancel substitute its generic exception, so listeners do not
-                // receive e.
-                this.Cancel(ex: null);
+                // Listeners receive e, the cause of the failure.
+                this.Cancel(ex: e);
             }
         }
 
