@@ -21,7 +21,7 @@ public class AkamaiPragmaTelemetrySingleton
     Dictionary<string, Dictionary<AkamaiCacheResponse, long>> downloads;
 
     Random rnd = new Random();
-    private bool locked = false; // Used by locking mechanism
+    private int locked = 0; // Used by locking mechanism; 1 while held
     private AkamaiPragmaTelemetrySingleton()
     {
         downloads = new Dictionary<string, Dictionary<AkamaiCacheResponse, long>>();
@@ -33,7 +33,7 @@ public class AkamaiPragmaTelemetrySingleton
         {
             if (instance == null)
             {
-                instance = new AkamaiPragmaTelemetrySingleton();
+                Interlocked.CompareExchange(ref instance, new AkamaiPragmaTelemetrySingleton(), null);
             }
             return instance;
         }
@@ -194,20 +194,18 @@ public class AkamaiPragmaTelemetrySingleton
         Unlock();
     }
     /// <summary>
-    /// Waits in random 1 to 14 ms sleeps until the flag is clear, then sets it.
+    /// Waits in random 1 to 14 ms sleeps until the flag is clear, then sets it in the same step.
     /// </summary>
     public void Lock()
     {
-        while (locked)
+        while (Interlocked.CompareExchange(ref locked, 1, 0) != 0)
         {
             Thread.Sleep(rnd.Next(1, 15));
         }
-
-        locked = true;
     }
 
     public void Unlock() // Unlock shared resource to allow other threads to use
     {
-        locked = false;
+        Interlocked.Exchange(ref locked, 0);
     }
 }

@@ -202,7 +202,7 @@ namespace Calnevel.Downloader.Business.Observer
                 }
                 else if (offset + count > fileLength)
                 {
-                    LogWrapper.Logger.Debug(_fileStreams[fileNum].Name + " position of " + offset + "+" + count + " is greater than flieLength of " + fileLength);
+                    LogWrapper.Logger.Debug(pathNotMovedFile + " position of " + offset + "+" + count + " is greater than flieLength of " + fileLength);
                     try
                     {
                         CloseFile(fileNum);
@@ -255,7 +255,17 @@ namespace Calnevel.Downloader.Business.Observer
                             }
                         }
 
-                        File.Move(pathNotMovedFile, pathDoneFile);
+                        // As in the branch above, a part already recorded as done is deleted instead
+                        // of renamed, and a rename is recorded.
+                        if (AttachedMultiPartDownload.RsColl.GetFileIndexesMovedToDone().Contains(fileNum))
+                        {
+                            File.Delete(pathNotMovedFile);
+                        }
+                        else
+                        {
+                            File.Move(pathNotMovedFile, pathDoneFile);
+                            AttachedMultiPartDownload.RsColl.AddFileIndexToDoneFiles(fileNum);
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -321,8 +331,8 @@ namespace Calnevel.Downloader.Business.Observer
             long fileLength = -1;
             string howWeGotTheNumbers = "";
 
-            // origPartialFileStart receives the offset within the part, while newPartialFileStart
-            // starts as the absolute rangeStart.
+            // origPartialFileStart receives the offset within the part, and newPartialFileStart
+            // starts from it.
             origPartialFileStart = rangeStart;
 
             GetFileNumAndOffsetAndFileLength(
@@ -331,7 +341,7 @@ namespace Calnevel.Downloader.Business.Observer
                 ref fileLength,
                 ref howWeGotTheNumbers);
 
-            newPartialFileStart = rangeStart;
+            newPartialFileStart = origPartialFileStart;
 
             partFileName = _mainFile.FullName + "." + fileNum;
 
@@ -341,13 +351,13 @@ namespace Calnevel.Downloader.Business.Observer
             }
 
             // If the part file is missing, the range restarts at 0. If the file is shorter than
-            // the absolute rangeStart, it resumes at the file's length: rangeStart 5000 with a
-            // 1200-byte file gives 1200.
+            // the offset within the part, it resumes at the file's length: an offset of 5000 with
+            // a 1200-byte file gives 1200.
             var fileInfo = new FileInfo(partFileName);
 
             if (fileInfo.Exists == false)
             {
-                if (rangeStart > 0)
+                if (origPartialFileStart > 0)
                 {
                     newPartialFileStart = 0; 
 
@@ -357,7 +367,7 @@ namespace Calnevel.Downloader.Business.Observer
 
             if (fileInfo.Exists == true)
             {
-                if (fileInfo.Length < rangeStart)
+                if (fileInfo.Length < origPartialFileStart)
                 {
                     newPartialFileStart = fileInfo.Length;
                 }

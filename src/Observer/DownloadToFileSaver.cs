@@ -218,7 +218,7 @@ namespace Calnevel.Downloader.Business.Observer
                 }
                 else if (offset + count > fileLength)
                 {
-                    LogWrapper.Logger.Debug(_fileStreams[fileNum].Name + " position of " + offset + "+" + count + " is greater than flieLength of " + fileLength);
+                    LogWrapper.Logger.Debug(partFileName + " position of " + offset + "+" + count + " is greater than flieLength of " + fileLength);
                     try
                     {
                         CloseFile(fileNum);
@@ -270,8 +270,17 @@ namespace Calnevel.Downloader.Business.Observer
                                 fileStream.Close();
                             }
                         }
-                        // This branch renames without adding the index to the done-files list.
-                        File.Move(partFileName, fileNameToMoveTo);
+                        // As in the branch above, a part already recorded as done is deleted instead
+                        // of renamed, and a rename is recorded.
+                        if (AttachedMultiPartDownload.RsColl.GetFileIndexesMovedToDone().Contains(fileNum))
+                        {
+                            File.Delete(partFileName);
+                        }
+                        else
+                        {
+                            File.Move(partFileName, fileNameToMoveTo);
+                            AttachedMultiPartDownload.RsColl.AddFileIndexToDoneFiles(fileNum);
+                        }
                     }
                     catch (Exception exx)
                     {
@@ -340,19 +349,19 @@ namespace Calnevel.Downloader.Business.Observer
             string debugMsg = "";
             origPartialFileStart = rangeStart;
             this.GetFileNumAndOffsetAndFileLength(ref origPartialFileStart, ref fileNum, ref fileLength, ref debugMsg);
-            newPartialFileStart = rangeStart;
+            newPartialFileStart = origPartialFileStart;
 
             partFileName = _mainFile.FullName + "." + fileNum;
-            // A range starting at 0 needs no adjustment, so the existing file is not checked.
+            // A range starting at its part's start needs no adjustment, so the existing file is not checked.
             if (newPartialFileStart == 0) return;
 
             FileInfo partFileInfo = new FileInfo(partFileName);
-            if (!partFileInfo.Exists && rangeStart > 0)
+            if (!partFileInfo.Exists && origPartialFileStart > 0)
             {
                 // the partial file does not exist yet, so start it at index 0
                 newPartialFileStart = 0;
             }
-            else if (partFileInfo.Exists && partFileInfo.Length < rangeStart)
+            else if (partFileInfo.Exists && partFileInfo.Length < origPartialFileStart)
             {
                 // start writing at the end of what's already in the file
                 newPartialFileStart = partFileInfo.Length;

@@ -53,7 +53,7 @@ public class RuntimeTrackingSingleton
 
     public int CollisionCount = 0;
 
-    private readonly Stack<DateTimeOffset> _connectionErrorTimestamps;
+    private readonly Queue<DateTimeOffset> _connectionErrorTimestamps;
 
     private static RuntimeTrackingSingleton _instance;
 
@@ -61,7 +61,7 @@ public class RuntimeTrackingSingleton
     public bool LoggedPragmaHeadersForInfoOnly = false;
 
     private int _risingCounter = 0;
-    private bool _locked;
+    private int _locked;
 
     /// <summary>
     /// Read without taking Monitor.
@@ -128,7 +128,7 @@ public class RuntimeTrackingSingleton
         {
             if (_instance == null)
             {
-                _instance = new RuntimeTrackingSingleton();
+                Interlocked.CompareExchange(ref _instance, new RuntimeTrackingSingleton(), null);
             }
 
             return _instance;
@@ -137,19 +137,19 @@ public class RuntimeTrackingSingleton
 
     private RuntimeTrackingSingleton()
     {
-        _connectionErrorTimestamps = new Stack<DateTimeOffset>();
+        _connectionErrorTimestamps = new Queue<DateTimeOffset>();
     }
 
     public void RegisterConnectionError()
     {
-        // Trims to 10 and then pushes, so at most 11 timestamps are kept.
+        // Drops the oldest down to 10 and then adds, so the newest 11 timestamps are kept.
         lock (Monitor)
         {
             while (_connectionErrorTimestamps.Count > 10)
             {
-                _connectionErrorTimestamps.Pop();
+                _connectionErrorTimestamps.Dequeue();
             }
-            _connectionErrorTimestamps.Push(DateTimeOffset.UtcNow);
+            _connectionErrorTimestamps.Enqueue(DateTimeOffset.UtcNow);
         }
     }
 
@@ -197,16 +197,14 @@ public class RuntimeTrackingSingleton
     // Locking to make sure that parallel things don't acquire the same index
     public void Lock()
     {
-        while (_locked)
+        while (Interlocked.CompareExchange(ref _locked, 1, 0) != 0)
         {
             Thread.Sleep(_rnd.Next(1, 15));
         }
-
-        _locked = true;
     }
 
     public void Unlock() // Unlock shared resource to allow other threads to use
     {
-        _locked = false;
+        Interlocked.Exchange(ref _locked, 0);
     }
 }
