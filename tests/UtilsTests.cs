@@ -76,6 +76,17 @@ namespace Calnevel.Downloader.Business.Tests
             string expected = string.Concat(SHA256.Create().ComputeHash(data).Select(b => b.ToString("x2")));
             Assert.Equal(expected, resumed.GetSha256String());
             Assert.Equal(data.Length, resumed.totalBytesAdded);
+
+            // A clone of a live helper goes on from the same state, and so does the helper itself.
+            var live = new HashHelper();
+            live.AddBytes(data.Take(100003).ToArray());
+            var clone = live.Clone();
+            foreach (var copy in new[] { live, clone })
+            {
+                copy.AddBytes(data.Skip(100003).ToArray());
+                copy.FinalizeHashBytes();
+                Assert.Equal(expected, copy.GetSha256String());
+            }
         }
 
         [Fact]
@@ -89,6 +100,13 @@ namespace Calnevel.Downloader.Business.Tests
             Assert.True(tracking.MoreThanMaxConnectionErrorsInXSeconds(0, 1));
             Thread.Sleep(1100);
             Assert.False(tracking.MoreThanMaxConnectionErrorsInXSeconds(0, 1));
+
+            // The newest errors are kept, so a new burst counts after many old ones.
+            for (int i = 0; i < 12; i++) tracking.RegisterConnectionError();
+            Thread.Sleep(1100);
+            tracking.RegisterConnectionError();
+            tracking.RegisterConnectionError();
+            Assert.True(tracking.MoreThanMaxConnectionErrorsInXSeconds(1, 1));
         }
     }
 }

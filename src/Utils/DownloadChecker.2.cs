@@ -68,8 +68,9 @@ namespace Calnevel.Downloader.Business.Utils {
         using ( WebResponse response = request.GetResponse() ) {
           LogWrapper.Logger.Debug( ".Response included content length of " + response.ContentLength );
           var checkResult = CheckDownload( response );
-          // Undoes the +1 from CheckDownload, so a reported length of 1000 gives Size 1000.
-          checkResult.Size = checkResult.Size- 1;
+          // Undoes the +1 from CheckDownload, so a reported length of 1000 gives Size 1000; an
+          // unknown length keeps -1.
+          if ( response.ContentLength != -1 ) checkResult.Size = checkResult.Size- 1;
           return checkResult;
         }
       }

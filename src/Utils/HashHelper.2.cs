@@ -87,7 +87,7 @@ throw e;
           if (this.serializedJSha != null && this.sha == null) { //this is saved from last writechunk
             this.sha = JSha.InitFromSerializedBytes( this.serializedJSha );
             this.serializedJSha = null;
-          } else if(this.serializedJSha == null) {
+          } else if(this.sha == null) {
             this.sha = new JSha();
           }
           

@@ -150,7 +150,7 @@ namespace Calnevel.Downloader.Business.Utils
                         serializedJSha = null;
                     
                   }
-                    else if (serializedJSha == null)
+                    else if (sha == null)
                     {
                         sha=new JSha();
                     }

@@ -28,7 +28,7 @@ namespace Calnevel.Downloader.Business.Utils {
 
     public void FinalizeHash() {
       LogWrapper.Logger.Debug( "Calling HashFinal" );
-      this.HashFinal();
+      this.HashValue = this.HashFinal();
     }
 
     public static JSha InitFromSerializedBytes(byte[] b) {
