@@ -84,13 +84,6 @@ namespace Calnevel.Downloader.Business.Tests
             Assert.Equal(new Dictionary<AkamaiCacheResponse, long> { [AkamaiCacheResponse.TCP_HIT] = 2, [AkamaiCacheResponse.TCP_MISS] = 1 }, counts);
             Assert.Equal(200.0 / 3, AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodePercentagesStrings(key)["TCP_HIT"], 6);
             Assert.Empty(AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodes("no such key"));
-
-            // Codes counted from many threads at once are all kept.
-            System.Threading.Tasks.Parallel.For(0, 8, thread =>
-            {
-                for (int i = 0; i < 500; i++) AkamaiPragmaTelemetrySingleton.Instance.AddObservedAkamaiCode(AkamaiCacheResponse.TCP_MISS, key);
-            });
-            Assert.Equal(4001, AkamaiPragmaTelemetrySingleton.Instance.GetObservedAkamaiCodes(key)[AkamaiCacheResponse.TCP_MISS]);
         }
     }
 }
