@@ -270,16 +270,19 @@ namespace Calnevel.Downloader.Business.Observer
                                 fileStream.Close();
                             }
                         }
-                        // As in the branch above, a part already recorded as done is deleted instead
-                        // of renamed, and a rename is recorded.
-                        if (AttachedMultiPartDownload.RsColl.GetFileIndexesMovedToDone().Contains(fileNum))
+                        // As in the branch above, under Monitor, a part already recorded as done is
+                        // deleted instead of renamed, and a rename is recorded.
+                        lock (this.Monitor)
                         {
-                            File.Delete(partFileName);
-                        }
-                        else
-                        {
-                            File.Move(partFileName, fileNameToMoveTo);
-                            AttachedMultiPartDownload.RsColl.AddFileIndexToDoneFiles(fileNum);
+                            if (AttachedMultiPartDownload.RsColl.GetFileIndexesMovedToDone().Contains(fileNum))
+                            {
+                                File.Delete(partFileName);
+                            }
+                            else
+                            {
+                                File.Move(partFileName, fileNameToMoveTo);
+                                AttachedMultiPartDownload.RsColl.AddFileIndexToDoneFiles(fileNum);
+                            }
                         }
                     }
                     catch (Exception exx)
