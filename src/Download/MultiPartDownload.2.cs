@@ -53,7 +53,7 @@ namespace Calnevel.Downloader.Business.Download
                     LogWrapper.Logger.Debug("Looking for files starting with " + fullPath + " and ending with .done");
                     lock (m_Lock)
                     {
-                        for (int i = 0; i < 20; i++)
+                        for (int i = 0; i < RuntimeTrackingSingleton.NumOfFileChunks; i++)
                         {
                             string checkFileName = fullPath + "." + i + ".done";
                             if (!_filesMovedToDone.Contains(i))

@@ -139,7 +139,7 @@ namespace Calnevel.Downloader.Business.Download
                         lock (m_Lock)
                         {
 
-                            for (int i = 0; i < 20; i++)
+                            for (int i = 0; i < RuntimeTrackingSingleton.NumOfFileChunks; i++)
                             {
                             
                                 string fileToLookFor = fileToLookForInBaseForm + "." + i + ".done";

@@ -85,7 +85,7 @@ namespace Calnevel.Downloader.Business.Download
                 // response logs only when no later chunk has overwritten it.
                 AkamaiPragmaTelemetrySingleton.Instance.latestAddedChunkId =
                     GetDebugId(); // telemetry this for logging purposes to indicate which was the latest chunk to make it here and which was the latest to emit a pragma response
-                request.Headers.Add("Pragma", "akamai-x-cache-on,akamai-x-cache-remote-on,akamai-x-check-cacheable,akamai-x-get-cache-key,akamai-x-get-ssl-client-session-id,akamai-x-get-true-cache-key,akamai-x-get-request-id");
+                request.Headers.Add(AkamaiPragmaTelemetrySingleton.PragmaHttpHeaderName, AkamaiPragmaTelemetrySingleton.PragmaHttpHeaderValue);
                 // These settings are process-wide and affect every ServicePoint, not just this
                 // request.
                 ServicePointManager.MaxServicePointIdleTime = 5000;
@@ -133,7 +133,7 @@ namespace Calnevel.Downloader.Business.Download
                         var key = response.Headers.GetKey(i);
                         foreach (string value in response.Headers.GetValues(i))
                         {
-                            if (key.ToUpper() == "X-CACHE")
+                            if (key.ToUpper() == AkamaiPragmaTelemetrySingleton.ExpectedReturnHeaderNameFromAkamai)
                             {
                                 foreach (AkamaiCacheResponse cacheResponse in akamaiCacheResponseValues)
                                 {

@@ -112,7 +112,7 @@ namespace Calnevel.Downloader.Business.Download
 
                 // Asks the delivery network to return cache status, cache key and request id
                 // headers; the X-Cache scan below reads them.
-                request.Headers.Add("Pragma", "akamai-x-cache-on,akamai-x-cache-remote-on,akamai-x-check-cacheable,akamai-x-get-cache-key,akamai-x-get-ssl-client-session-id,akamai-x-get-true-cache-key,akamai-x-get-request-id");
+                request.Headers.Add(AkamaiPragmaTelemetrySingleton.PragmaHttpHeaderName, AkamaiPragmaTelemetrySingleton.PragmaHttpHeaderValue);
 
                 // Reducing TIMEOUT To Attempt To Reduce Contention Issues When Opening Threads - see: http://stackoverflow.com/questions/2991186/httpwebrequest-simultaneous-requests-problem
                 ServicePointManager.MaxServicePointIdleTime = 5000; // Recommended to add due to .KeepAlive being false from: http://stackoverflow.com/questions/2991186/httpwebrequest-simultaneous-requests-problem
@@ -160,7 +160,7 @@ namespace Calnevel.Downloader.Business.Download
                         foreach (var value in response.Headers.GetValues(i))
                         {
                         
-                            if (header.ToUpper() == "X-CACHE") // Assume all Akamai responses are of type X-CACHE...
+                            if (header.ToUpper() == AkamaiPragmaTelemetrySingleton.ExpectedReturnHeaderNameFromAkamai) // Assume all Akamai responses are of type X-CACHE...
                             {
                                 
                                 foreach (var n in akamaiCacheValues)

@@ -18,7 +18,7 @@ namespace Calnevel.Downloader.Business.Observer
         /// <summary>
         /// One slot per part index, so the index must stay below 20. CloseFiles walks every slot.
         /// </summary>
-        readonly FileStream[] _fileStreams = new FileStream[20];
+        readonly FileStream[] _fileStreams = new FileStream[RuntimeTrackingSingleton.NumOfFileChunks];
 
         readonly FileInfo _mainFile;
 

@@ -34,7 +34,7 @@ namespace Calnevel.Downloader.Business.Observer
         /// Open part-file streams indexed by part number, so part numbers 0 to 19 can be held; a
         /// null slot means the part has no open stream. Slots are read and swapped under Monitor.
         /// </summary>
-        private readonly FileStream[] _fileStreams = new FileStream[20];
+        private readonly FileStream[] _fileStreams = new FileStream[RuntimeTrackingSingleton.NumOfFileChunks];
         /// <summary>
         /// Changed with Interlocked because closes can run on several threads at once.
         /// </summary>
