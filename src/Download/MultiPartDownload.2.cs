@@ -721,7 +721,7 @@ namespace Calnevel.Downloader.Business.Download
         private void StartDownloadOfNextRange()
         {
 
-            List<DownloadRange> alreadyTakenStartOffsets;
+            List<DownloadRange> alreadyTakenRanges;
             string debugRangeFinderId = Tools.RandomString(5);
 
             lock (Monitor)
@@ -734,14 +734,14 @@ namespace Calnevel.Downloader.Business.Download
                 DownloadRange nextRange;
                 try
                 {
-                    alreadyTakenStartOffsets = new List<DownloadRange>();
+                    alreadyTakenRanges = new List<DownloadRange>();
 
                     foreach (var activeDl in _downloads)
                     {
                         if (activeDl.State != DownloadState.Cancelled)
                         {
 
-                            alreadyTakenStartOffsets.Add(new DownloadRange(activeDl.Offset, activeDl.GetMaxReadBytes().Value));
+                            alreadyTakenRanges.Add(new DownloadRange(activeDl.Offset, activeDl.GetMaxReadBytes().Value));
                             LogWrapper.Logger.Debug("{1}  Should be avoiding {0} from {2}", activeDl.Offset, debugRangeFinderId, activeDl.GetDebugId());
                         }
                     }
@@ -749,7 +749,7 @@ namespace Calnevel.Downloader.Business.Download
                     nextRange = RsColl.ToDoRanges.FirstOrDefault(r =>
                         _downloads.Any(r2 => _downloadRangeHelper.RangesCollide(r, r2.GetCurrentRange())) == false 
                         && r.Length > 0
-                        && alreadyTakenStartOffsets.Any(p => p.Start >= r.Start && (p.End > r.End) == false) == false);
+                        && alreadyTakenRanges.Any(p => p.Start >= r.Start && (p.End > r.End) == false) == false);
                 }
                 catch (Exception ex)
                 {

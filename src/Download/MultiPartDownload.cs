@@ -573,7 +573,7 @@ namespace Calnevel.Downloader.Business.Download
         /// </summary>
         private DownloadCheckResult PerformInitialDownloadCheck()
         {
-            int count1 = 0;
+            int checkRetries = 0;
             DownloadCheckResult downloadCheck = DownloadChecker.CheckDownload(Url, RequestBuilder);
 
             int maxTries = 20;
@@ -585,7 +585,7 @@ namespace Calnevel.Downloader.Business.Download
                 {
                     string msg = string.Format("Download check was not successful. HTTP status code: " + downloadCheck.StatusCode);
 
-                    if (count1 >= maxTries)
+                    if (checkRetries >= maxTries)
                     {
                         throw new DownloadCheckNotSuccessfulException("RETRIES EXCEEDED: " + msg, downloadCheck.Exception, downloadCheck);
                     }
@@ -608,7 +608,7 @@ namespace Calnevel.Downloader.Business.Download
 
 
 
-                    if (count1 >= maxTries)
+                    if (checkRetries >= maxTries)
                     {
                         RuntimeTrackingSingleton.Instance.SetEvent(RuntimeTrackingSingleton.DebugEvent.BadFileSize);
                         
@@ -649,7 +649,7 @@ namespace Calnevel.Downloader.Business.Download
                 Thread.Sleep(2000);
                 downloadCheck = DownloadChecker.CheckDownload(Url, RequestBuilder);
 
-                count1++;
+                checkRetries++;
 
             }
 
@@ -668,8 +668,8 @@ namespace Calnevel.Downloader.Business.Download
             // "C:\", the form DriveInfo.Name uses, and a relative path is taken from the current
             // directory. A path matching no ready drive, such as a network share, gets -1: its free
             // space is unknown, so it is not refused.
-            var diskSpaceAvailbable = GetTotalFreeSpace(Path.GetPathRoot(Path.GetFullPath(DownloadPath)).ToUpper());
-            if (diskSpaceAvailbable >= 0 && diskSpaceAvailbable < ExpectedFileSizeBytes)
+            var diskSpaceAvailable = GetTotalFreeSpace(Path.GetPathRoot(Path.GetFullPath(DownloadPath)).ToUpper());
+            if (diskSpaceAvailable >= 0 && diskSpaceAvailable < ExpectedFileSizeBytes)
             {
                 throw new IOException("Insufficient available space on disk");
             }
@@ -757,9 +757,9 @@ namespace Calnevel.Downloader.Business.Download
             // Bytes already done are the expected size minus all remaining range lengths. An
             // expected size of 1000000 with 600000 left gives 400000. A null expected size gives
             // 0.
-            long pendingFileSizeBytes = (RsColl.ToDoRanges == null) ? 0 : ((ExpectedFileSizeBytes  - RsColl.ToDoRanges.Sum(x => x.Length) ?? 0));
+            long alreadyDownloadedBytes = (RsColl.ToDoRanges == null) ? 0 : ((ExpectedFileSizeBytes  - RsColl.ToDoRanges.Sum(x => x.Length) ?? 0));
 
-            OnDownloadStarted(new DownloadStartedEventArgs(this, downloadCheck, pendingFileSizeBytes));
+            OnDownloadStarted(new DownloadStartedEventArgs(this, downloadCheck, alreadyDownloadedBytes));
 
 
             // Takes ranges in list order; at this point the list is sorted by End, so the earliest
@@ -914,16 +914,16 @@ namespace Calnevel.Downloader.Business.Download
             lock (Monitor)
             {
 
-                long minTimeRemainingForDownload = int.MaxValue;
+                long minBytesRemaining = int.MaxValue;
 
                 ResumingDownload chunkToEnd = null;
 
                 foreach (ResumingDownload rd in _downloads)
                 {
 
-                    if (rd.GetMaxReadBytes() != null && rd.GetSimpleDownload() != null && (rd.GetMaxReadBytes() - rd.SumOfBytesRead) < minTimeRemainingForDownload)
+                    if (rd.GetMaxReadBytes() != null && rd.GetSimpleDownload() != null && (rd.GetMaxReadBytes() - rd.SumOfBytesRead) < minBytesRemaining)
                     {
-                        minTimeRemainingForDownload = (long) (rd.GetMaxReadBytes() - rd.SumOfBytesRead);
+                        minBytesRemaining = (long) (rd.GetMaxReadBytes() - rd.SumOfBytesRead);
                         chunkToEnd = rd;
 
                     }
@@ -994,13 +994,13 @@ namespace Calnevel.Downloader.Business.Download
                 {
                     // Ranges built for each child that is not Cancelled, used by the containment
                     // test in the selection below.
-                    var alreadyTakenStartOffsets = new List<DownloadRange>();
+                    var alreadyTakenRanges = new List<DownloadRange>();
                     foreach (ResumingDownload rdAlreadyTaken in _downloads)
                     {
                         if (rdAlreadyTaken.State != DownloadState.Cancelled)
                         {
-                            var ditionary = new DownloadRange(rdAlreadyTaken.Offset, (long)rdAlreadyTaken.GetMaxReadBytes());
-                            alreadyTakenStartOffsets.Add(ditionary);
+                            var takenRange = new DownloadRange(rdAlreadyTaken.Offset, (long)rdAlreadyTaken.GetMaxReadBytes());
+                            alreadyTakenRanges.Add(takenRange);
                             
                             LogWrapper.Logger.Debug("{1}  Should be avoiding {0} from {2}", rdAlreadyTaken.Offset, debugRangeFinderId, rdAlreadyTaken.GetDebugId());
                         }
@@ -1016,7 +1016,7 @@ namespace Calnevel.Downloader.Business.Download
                             && r.Length > 0
                             // there is a race condition for a simple test case where an RD is removed and added in less time than it takes for another thread to find a range and spawn a new rd... so just make sure 
                             // we don't choose a range that is the absolute same as one still in the _downloads coll (should be disposed/about to be disposed)
-                            && alreadyTakenStartOffsets.Any(p => p.Start >= r.Start && p.End <= r.End) == false  
+                            && alreadyTakenRanges.Any(p => p.Start >= r.Start && p.End <= r.End) == false  
                         );
                 }
                 catch (Exception ex)
@@ -1294,10 +1294,10 @@ namespace Calnevel.Downloader.Business.Download
                         LogWrapper.Logger.Debug("SUCCEEDED in opening file... (respawn count is " + rsCollRetrieved.RespawnCount);
                         LogWrapper.Logger.Debug("LastChunk File Processed: " + rsCollRetrieved.LastChunkFileProcessed);
 
-                        foreach (int i1 in rsCollRetrieved.GetFileIndexesMovedToDone())
+                        foreach (int doneFileIndex in rsCollRetrieved.GetFileIndexesMovedToDone())
                         {
                             
-                            LogWrapper.Logger.Debug("File(s) (supposedly) moved to done: " + i1);
+                            LogWrapper.Logger.Debug("File(s) (supposedly) moved to done: " + doneFileIndex);
                         }
                         
                         

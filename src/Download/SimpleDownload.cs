@@ -132,15 +132,15 @@ namespace Calnevel.Downloader.Business.Download
                     var akamaiCacheValues = Enum.GetValues(typeof(AkamaiCacheResponse));
 
                     // Only Print out Pragma Headers the First Time Around - because by default when doing smart chunk but nochop, they are 8.3M *1024, of Log-ified String
-                    string npvLogString = response.Headers.ToString();
+                    string headersLogString = response.Headers.ToString();
                     if (RuntimeTrackingSingleton.Instance.LoggedPragmaHeadersForInfoOnly == false)
                     {
-                        LogWrapper.Logger.Info("\r\n" + npvLogString);
+                        LogWrapper.Logger.Info("\r\n" + headersLogString);
                         RuntimeTrackingSingleton.Instance.LoggedPragmaHeadersForInfoOnly = true;
                     }
                     else
                     {
-                        LogWrapper.Logger.Debug("\r\n" + npvLogString);
+                        LogWrapper.Logger.Debug("\r\n" + headersLogString);
                     }
 
                     bool foundAkamaiType = false;
@@ -224,11 +224,11 @@ namespace Calnevel.Downloader.Business.Download
                                             }
                                         }
                                         
-                                        int num = responseStream.Read(data, 0, data.Length);
+                                        int bytesRead = responseStream.Read(data, 0, data.Length);
                                         // A zero return means the server ended the body. This
                                         // counts as completion even when MaxReadBytes was not
                                         // reached.
-                                        if (num == 0)
+                                        if (bytesRead == 0)
                                         {
                                             lock (Monitor)
                                             {
@@ -253,21 +253,21 @@ namespace Calnevel.Downloader.Business.Download
                                             // just read, 1156 > 1000, so only the first 100 bytes
                                             // are reported. The counters still grow by all 256,
                                             // and the completion check below then fires.
-                                            if(this.MaxReadBytes > 0 && this._sumOfBytesRead + num > this.MaxReadBytes)
+                                            if(this.MaxReadBytes > 0 && this._sumOfBytesRead + bytesRead > this.MaxReadBytes)
                                             {
-                                                int numBuffer = (int)(MaxReadBytes - _sumOfBytesRead);
-                                                LogWrapper.Logger.Debug("Looks like this SD read a little far... writing {0} bytes instead of {1}",numBuffer,num);
-                                                if (numBuffer > 0)
+                                                int bytesToReport = (int)(MaxReadBytes - _sumOfBytesRead);
+                                                LogWrapper.Logger.Debug("Looks like this SD read a little far... writing {0} bytes instead of {1}",bytesToReport,bytesRead);
+                                                if (bytesToReport > 0)
                                                 {
-                                                    this.OnDataReceived(new DownloadDataReceivedEventArgs(this, data, this._currentOffset, numBuffer));
+                                                    this.OnDataReceived(new DownloadDataReceivedEventArgs(this, data, this._currentOffset, bytesToReport));
                                                 }
                                             }
                                             else
                                             {
-                                                this.OnDataReceived(new DownloadDataReceivedEventArgs(this, data, this._currentOffset, num));
+                                                this.OnDataReceived(new DownloadDataReceivedEventArgs(this, data, this._currentOffset, bytesRead));
                                             }
-                                            this._currentOffset += (long)num;
-                                            this._sumOfBytesRead += (long)num;
+                                            this._currentOffset += (long)bytesRead;
+                                            this._sumOfBytesRead += (long)bytesRead;
                                             
                                             // Completion by reaching the limit. With MaxReadBytes
                                             // zero or less, only a zero-byte read, a stop, Kill or

@@ -47,24 +47,24 @@ public class AkamaiPragmaTelemetrySingleton
     {
         Lock();
 
-        Dictionary<AkamaiCacheResponse, long> keyValuePairs;
+        Dictionary<AkamaiCacheResponse, long> codeCounts;
         if (downloads.ContainsKey(cacheHandlerKey))
         {
-            keyValuePairs = downloads[cacheHandlerKey];
+            codeCounts = downloads[cacheHandlerKey];
         }
         else
         {
-            keyValuePairs = new Dictionary<AkamaiCacheResponse, long>();
-            downloads.Add(cacheHandlerKey, keyValuePairs);
+            codeCounts = new Dictionary<AkamaiCacheResponse, long>();
+            downloads.Add(cacheHandlerKey, codeCounts);
         }
         LogWrapper.Logger.Info("RECEIVED AKAMAI CACHE STATUS: " + code.ToString());
-        if (keyValuePairs.ContainsKey(code))
+        if (codeCounts.ContainsKey(code))
         {
-            keyValuePairs[code] += 1;
+            codeCounts[code] += 1;
         }
         else
         {
-            keyValuePairs.Add(code, 1);
+            codeCounts.Add(code, 1);
         }
         Unlock();
     }

@@ -71,7 +71,7 @@ namespace Calnevel.Downloader.Business.Observer
         }
 
 
-        void OpenFileIfNecessary(int fileNum, long minExistingFileSizeBelowWhichThrowErrorWhenOpening)
+        void OpenFileIfNecessary(int fileNum, long minExistingFileSize)
         {
             lock (this.Monitor)
             {
@@ -86,17 +86,17 @@ namespace Calnevel.Downloader.Business.Observer
                     // A positive offset means writing starts mid-part, so an existing file at
                     // least that long is expected. A missing or short file is only logged and
                     // flagged, and opening goes ahead regardless.
-                    if (minExistingFileSizeBelowWhichThrowErrorWhenOpening > 0)
+                    if (minExistingFileSize > 0)
                     {
-                        if (!f.Exists || f.Length < minExistingFileSizeBelowWhichThrowErrorWhenOpening)
+                        if (!f.Exists || f.Length < minExistingFileSize)
                         {
-                            LogWrapper.Logger.Debug("Was looking for " + f.FullName + " to write data at offset " + minExistingFileSizeBelowWhichThrowErrorWhenOpening + " but it either was not present (exists is " + f.Exists + " or its size of " + f.Length + " was not at least " + minExistingFileSizeBelowWhichThrowErrorWhenOpening + " This COULD mean that a resume was attempted, but partial file that SHOULD have been in place was not present, perhaps deleted manually, or it's too small");
+                            LogWrapper.Logger.Debug("Was looking for " + f.FullName + " to write data at offset " + minExistingFileSize + " but it either was not present (exists is " + f.Exists + " or its size of " + f.Length + " was not at least " + minExistingFileSize + " This COULD mean that a resume was attempted, but partial file that SHOULD have been in place was not present, perhaps deleted manually, or it's too small");
 
                             RuntimeTrackingSingleton.Instance.SetEvent(RuntimeTrackingSingleton.DebugEvent.FileOrFilesTooSmall);
                         }
                         else
                         {
-                            LogWrapper.Logger.Debug("Found " + f.FullName + " to resume writing data at offset " + minExistingFileSizeBelowWhichThrowErrorWhenOpening + " and its currnet size of " + f.Length + " is >= to that value");
+                            LogWrapper.Logger.Debug("Found " + f.FullName + " to resume writing data at offset " + minExistingFileSize + " and its currnet size of " + f.Length + " is >= to that value");
                         }
                     }
 

@@ -79,7 +79,7 @@ namespace Calnevel.Downloader.Business.Observer
         /// offset. A missing or short file is logged and tracked but still opened, because
         /// OpenOrCreate creates or reuses it.
         /// </summary>
-        private void OpenFileIfNecessary(int fileNum, long minExistingFileSizeBelowWhichThrowErrorWhenOpening)
+        private void OpenFileIfNecessary(int fileNum, long minExistingFileSize)
         {
             lock (this.Monitor)
             {
@@ -87,15 +87,15 @@ namespace Calnevel.Downloader.Business.Observer
                 {
                     string partFileName = _mainFile.FullName + "." + fileNum;
                     FileInfo partFileInfo = new FileInfo(partFileName);
-                    if (minExistingFileSizeBelowWhichThrowErrorWhenOpening > 0)
+                    if (minExistingFileSize > 0)
                     {
-                        if (!partFileInfo.Exists || partFileInfo.Length < minExistingFileSizeBelowWhichThrowErrorWhenOpening)
+                        if (!partFileInfo.Exists || partFileInfo.Length < minExistingFileSize)
                         {
                             LogWrapper.Logger.Debug("Was looking for " + partFileInfo.FullName + " to write data at offset " +
-                                                    minExistingFileSizeBelowWhichThrowErrorWhenOpening +
+                                                    minExistingFileSize +
                                                     " but it either was not present (exists is " + partFileInfo.Exists +
                                                     " or its size of " + (partFileInfo.Exists ? partFileInfo.Length : 0) +
-                                                    " was not at least " + minExistingFileSizeBelowWhichThrowErrorWhenOpening +
+                                                    " was not at least " + minExistingFileSize +
                                                     " This COULD mean that a resume was attempted, but partial file that SHOULD have been in place was not present, perhaps deleted manually, or it's too small");
 
                             RuntimeTrackingSingleton.Instance.SetEvent(RuntimeTrackingSingleton.DebugEvent.FileOrFilesTooSmall);
@@ -103,7 +103,7 @@ namespace Calnevel.Downloader.Business.Observer
                         else
                         {
                             LogWrapper.Logger.Debug("Found " + partFileInfo.FullName + " to resume writing data at offset " +
-                                                    minExistingFileSizeBelowWhichThrowErrorWhenOpening +
+                                                    minExistingFileSize +
                                                     " and its currnet size of " + partFileInfo.Length +
                                                     " is >= to that value");
                         }
@@ -383,21 +383,21 @@ namespace Calnevel.Downloader.Business.Observer
             howNumbersWereGot += String.Format("Was asked to provide modified offset for {0}. ", offset);
             bool foundMatch = false;
             long calcedOffset = 0;
-            int numRng = 0;
-            for (; numRng < AttachedMultiPartDownload.GetPartialFilesRanges().Count(); numRng++)
+            int rangeIndex = 0;
+            for (; rangeIndex < AttachedMultiPartDownload.GetPartialFilesRanges().Count(); rangeIndex++)
             {
-                if (numRng > 0)
+                if (rangeIndex > 0)
                 {
                     // The Length of the previous range is added before the match test, so
                     // calcedOffset is the start of the current part in the concatenated file.
-                    calcedOffset += AttachedMultiPartDownload.GetPartialFilesRanges()[numRng - 1].Length;
+                    calcedOffset += AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex - 1].Length;
                 }
-                if (offset <= AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].End && offset >= AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].Start)
+                if (offset <= AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].End && offset >= AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].Start)
                 {
                     foundMatch = true;
-                    howNumbersWereGot += String.Format(" FOUND MATCH with file {0} since it starts at overall offset {1} and ends at {2} ", numRng, AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].Start, AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].End);
-                    fileNum = numRng;
-                    fileLength = AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].End - AttachedMultiPartDownload.GetPartialFilesRanges()[numRng].Start + 1;
+                    howNumbersWereGot += String.Format(" FOUND MATCH with file {0} since it starts at overall offset {1} and ends at {2} ", rangeIndex, AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].Start, AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].End);
+                    fileNum = rangeIndex;
+                    fileLength = AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].End - AttachedMultiPartDownload.GetPartialFilesRanges()[rangeIndex].Start + 1;
                     break;
                 }
             }
@@ -405,14 +405,14 @@ namespace Calnevel.Downloader.Business.Observer
             // exception below carries the adjusted value and the full range list.
             offset = offset - calcedOffset;
             howNumbersWereGot += String.Format(" Decided it was file {0}... since file {0} starts at {1}, we subtracted {1} from {0} to get {2}",
-                numRng, calcedOffset, offset);
+                rangeIndex, calcedOffset, offset);
 
-            var str2 = new System.Text.StringBuilder();
+            var staticRanges = new System.Text.StringBuilder();
             for (int i = 0; i < AttachedMultiPartDownload.GetPartialFilesRanges().Length; i++)
             {
-                str2.Append("\nStatic Range " + i + " = " + AttachedMultiPartDownload.GetPartialFilesRanges()[i].Start + " - " + AttachedMultiPartDownload.GetPartialFilesRanges()[i].End);
+                staticRanges.Append("\nStatic Range " + i + " = " + AttachedMultiPartDownload.GetPartialFilesRanges()[i].Start + " - " + AttachedMultiPartDownload.GetPartialFilesRanges()[i].End);
             }
-            howNumbersWereGot += str2.ToString();
+            howNumbersWereGot += staticRanges.ToString();
 
             if (!foundMatch)
             {

@@ -144,8 +144,8 @@ namespace Calnevel.Downloader.Business.Utils
 
             // Each field is handled in its own try block, so a field that cannot be found or read
             // is left out and the rest are still saved.
-            var u = "_W";
-            var fieldToFetch = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            var fieldName = "_W";
+            var fieldToFetch = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
 
@@ -157,15 +157,15 @@ namespace Calnevel.Downloader.Business.Utils
                 var newVal = new uint[val.Length];
                 val.CopyTo(newVal, 0);
 
-                info.AddValue(u, newVal);
+                info.AddValue(fieldName, newVal);
             }
             catch (Exception e)
             {
                 
             }
 
-            u= "_buffer";
-            fieldToFetch = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName= "_buffer";
+            fieldToFetch = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
            
@@ -175,14 +175,14 @@ namespace Calnevel.Downloader.Business.Utils
                 var newVal = new byte[val.Length];
                 val.CopyTo(newVal, 0);
 
-                info.AddValue(u, newVal);
+                info.AddValue(fieldName, newVal);
             }
             catch (Exception e)
             {
                 
             }
-            u = "_count";
-            fieldToFetch = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName = "_count";
+            fieldToFetch = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
             try
@@ -190,15 +190,15 @@ namespace Calnevel.Downloader.Business.Utils
                 // _count is a long, so it is stored directly without copying.
                 var val = (long) fieldToFetch.GetValue(shaObj);
 
-                info.AddValue(u, val);
+                info.AddValue(fieldName, val);
             }
             catch (Exception e)
             {
                
             }
 
-            u = "_stateSHA256";
-            fieldToFetch = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName = "_stateSHA256";
+            fieldToFetch = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
             try
@@ -207,15 +207,15 @@ namespace Calnevel.Downloader.Business.Utils
                 var newVal = new uint[val.Length];
                 val.CopyTo(newVal, 0);
 
-                info.AddValue(u, newVal);
+                info.AddValue(fieldName, newVal);
             }
             catch (Exception e)
             {
                
             }
 
-            u = "_K";
-            typeof(SHA256Managed).GetField(u, BindingFlags.Static |
+            fieldName = "_K";
+            typeof(SHA256Managed).GetField(fieldName, BindingFlags.Static |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
             try
@@ -224,7 +224,7 @@ namespace Calnevel.Downloader.Business.Utils
                 var newVal = new uint[val.Length];
                 val.CopyTo(newVal, 0);
 
-                info.AddValue(u, newVal);
+                info.AddValue(fieldName, newVal);
             }
             catch (Exception e)
             {
@@ -240,8 +240,8 @@ namespace Calnevel.Downloader.Business.Utils
             // reflection, and it is returned as the deserialized result.
             JSha shaObj = (JSha)(obj);
 
-            var u = "_W";
-            var fieldToSet = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            var fieldName = "_W";
+            var fieldToSet = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                                BindingFlags.NonPublic |
                                                                BindingFlags.GetField);
 
@@ -249,34 +249,34 @@ namespace Calnevel.Downloader.Business.Utils
             {
                // If a value is absent from info, GetValue throws, and the empty catch leaves that
                // field as it was.
-               var val=(uint[])info.GetValue(u, typeof (uint[]));
+               var val=(uint[])info.GetValue(fieldName, typeof (uint[]));
                 fieldToSet.SetValue(shaObj,val);
             }
             catch (Exception e)
             {
             }
 
-            u = "_buffer";
-            fieldToSet = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName = "_buffer";
+            fieldToSet = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                             BindingFlags.NonPublic |
                                                             BindingFlags.GetField);
             
             try
             {
-                var val=(byte[])info.GetValue(u,typeof(byte[]));
+                var val=(byte[])info.GetValue(fieldName,typeof(byte[]));
 
                 fieldToSet.SetValue(shaObj,val);
             }
             catch (Exception e)
             {
             }
-            u = "_count";
-            fieldToSet = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName = "_count";
+            fieldToSet = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                             BindingFlags.NonPublic |
                                                             BindingFlags.GetField);
             try
             {
-                var val=(long)info.GetValue(u,typeof(long));
+                var val=(long)info.GetValue(fieldName,typeof(long));
 
                 fieldToSet.SetValue(shaObj, val);
             }
@@ -284,13 +284,13 @@ namespace Calnevel.Downloader.Business.Utils
             {
             }
 
-            u = "_stateSHA256";
-            fieldToSet = typeof(SHA256Managed).GetField(u, BindingFlags.Instance |
+            fieldName = "_stateSHA256";
+            fieldToSet = typeof(SHA256Managed).GetField(fieldName, BindingFlags.Instance |
                                                             BindingFlags.NonPublic |
                                                             BindingFlags.GetField);
             try
             {
-                var val=(uint[])info.GetValue(u,typeof(uint[]));
+                var val=(uint[])info.GetValue(fieldName,typeof(uint[]));
 
                 fieldToSet.SetValue(shaObj, val);
             }
@@ -298,13 +298,13 @@ namespace Calnevel.Downloader.Business.Utils
             {
             }
 
-            u = "_K";
-            typeof(SHA256Managed).GetField(u, BindingFlags.Static |
+            fieldName = "_K";
+            typeof(SHA256Managed).GetField(fieldName, BindingFlags.Static |
                                                              BindingFlags.NonPublic |
                                                              BindingFlags.GetField);
             try
             {
-                var val=(uint[])info.GetValue(u,typeof(uint[]));
+                var val=(uint[])info.GetValue(fieldName,typeof(uint[]));
 
                 fieldToSet.SetValue(shaObj, val);
             }
