@@ -954,13 +954,7 @@ namespace Calnevel.Downloader.Business.Download
         /// </summary>
         private static List<DownloadRange> DetermineInitialToDoRange(long fileSize)
         {
-            List<DownloadRange> rangesColl = new List<DownloadRange>();
-
-            DownloadRange firstRange = new DownloadRange(0, fileSize);
-
-            rangesColl.Add(firstRange);
-
-            return rangesColl;
+            return new List<DownloadRange> { new DownloadRange(0, fileSize) };
         }
 
         

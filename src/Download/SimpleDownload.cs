@@ -266,8 +266,8 @@ namespace Calnevel.Downloader.Business.Download
                                             {
                                                 this.OnDataReceived(new DownloadDataReceivedEventArgs(this, data, this._currentOffset, bytesRead));
                                             }
-                                            this._currentOffset += (long)bytesRead;
-                                            this._sumOfBytesRead += (long)bytesRead;
+                                            this._currentOffset += bytesRead;
+                                            this._sumOfBytesRead += bytesRead;
                                             
                                             // Completion by reaching the limit. With MaxReadBytes
                                             // zero or less, only a zero-byte read, a stop, Kill or

@@ -114,7 +114,7 @@ public class AkamaiPragmaTelemetrySingleton
 
                 foreach (AkamaiCacheResponse k in relevantItem.Keys)
                 {
-                    double p = (double)relevantItem[k] / (double)total;
+                    double p = (double)relevantItem[k] / total;
                     responses.Add(k, p);
                 }
             }
@@ -153,7 +153,7 @@ public class AkamaiPragmaTelemetrySingleton
 
                 foreach (AkamaiCacheResponse k in relevantItem.Keys)
                 {
-                    double p = (double)relevantItem[k] / (double)total;
+                    double p = (double)relevantItem[k] / total;
                     responses.Add(k.ToString(), p * 100);
                 }
             }

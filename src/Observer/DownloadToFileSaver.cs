@@ -110,8 +110,7 @@ namespace Calnevel.Downloader.Business.Observer
                     }
                     // FileShare.ReadWrite lets other handles reach the part file while this stream
                     // stays open across many chunks.
-                    FileStream fileStream = partFileInfo.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
-                    _fileStreams[fileNum] = fileStream;
+                    _fileStreams[fileNum] = partFileInfo.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                     LogWrapper.Logger.Debug("Just opened " + partFileName + " in DownloadToFileSaver");
                 }
             }

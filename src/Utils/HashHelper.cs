@@ -55,9 +55,8 @@ namespace Calnevel.Downloader.Business.Utils
                     // stays open for more data.
                     JSha temp = sha.Clone();
                     temp.FinalizeHash();
-                  string shaValueTemp = GetHashStringFromHashBytes(temp.Hash);
                     LogWrapper.Logger.Debug(
-                        "sha was successfully instantiated from serialzied bytess.....  (add bytes) added bytes is " +totalBytesAdded + " and temphash is " + shaValueTemp + " and bytes added to hh is  " +
+                        "sha was successfully instantiated from serialzied bytess.....  (add bytes) added bytes is " +totalBytesAdded + " and temphash is " + GetHashStringFromHashBytes(temp.Hash) + " and bytes added to hh is  " +
                         totalBytesAdded);
 
                     serializedJSha = null;
