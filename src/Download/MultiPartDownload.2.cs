@@ -202,29 +202,14 @@ namespace Calnevel.Downloader.Business.Download
 
         protected override void OnStart()
         {
-            try
+            DownloadCheckResult downloadCheck = PerformInitialDownloadCheck();
+            if (!_remoteHostSupportsChunking)
             {
-                DownloadCheckResult downloadCheck = PerformInitialDownloadCheck();
-                if (!_remoteHostSupportsChunking)
-                {
-                    _initialChunks = 1;
-                }
-                
-                DetermineFileRangeSizes(downloadCheck);
-                StartDownloads(downloadCheck);
+                _initialChunks = 1;
             }
-            catch (WebException)
-            {
-                throw;
-            }
-            catch (IOException)
-            {
-                throw;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            
+            DetermineFileRangeSizes(downloadCheck);
+            StartDownloads(downloadCheck);
         }
 
         public bool RemoteHostSupportsResume()

@@ -321,38 +321,23 @@ namespace Calnevel.Downloader.Business.Download
         }
 
         /// <summary>
-        /// Order matters: the check sets ExpectedFileSizeBytes and range support, ranges must exist
-        /// before children start, and each catch rethrows the exception unchanged to the caller.
+        /// Order matters: the check sets ExpectedFileSizeBytes and range support, and ranges must
+        /// exist before children start.
         /// </summary>
         protected override void OnStart()
         {
-            try
+            DownloadCheckResult downloadCheck = PerformInitialDownloadCheck();
+            
+            // Ranges are still split into MaxChunks pieces; only the number of children
+            // launched at first drops to one.
+            if (!_remoteHostSupportsChunking)
             {
-                DownloadCheckResult downloadCheck = PerformInitialDownloadCheck();
-                
-                // Ranges are still split into MaxChunks pieces; only the number of children
-                // launched at first drops to one.
-                if (!_remoteHostSupportsChunking)
-                {
-                    _initialChunks = 1;
-                }
+                _initialChunks = 1;
+            }
 
-                DetermineFileRangeSizes(downloadCheck);
+            DetermineFileRangeSizes(downloadCheck);
 
-                StartDownloads(downloadCheck);
-            }
-            catch (WebException)
-            {
-                throw;
-            }
-            catch (IOException)
-            {
-                throw;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            StartDownloads(downloadCheck);
         }
 
 
